@@ -7,8 +7,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using BelmeTia.Models;
-using BelmeTia.Utils;
 using BelmeTia.Views;
 
 namespace BelmeTia

@@ -5,7 +5,6 @@ using System.Text;
 using BelmeTia.ViewModels;
 using System.Net;
 using System.IO;
-using BelmeTia.Models;
 
 namespace BelmeTia.Helpers {
     /// <summary>
