@@ -358,7 +358,7 @@ namespace BelmeTia.Helpers
 
                         url = url.Replace("shitaraba.com", "livedoor.jp"); // <- HACKED
 
-                        if (url.Contains("livedoor.jp"))
+                        if (url.Contains("livedoor.jp") || url.Contains("jbbs.shitaraba.net"))
                         {
                             var uri = new Uri(url);
 

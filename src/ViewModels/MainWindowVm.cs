@@ -1021,7 +1021,6 @@ namespace BelmeTia.ViewModels
                                 {
                                     insertThread = new Thread(urlString, titleString == null ? "" : titleString);
                                     allThreads[urlString] = insertThread;
-                                    IdxManager.applyIdxInfo(insertThread);
                                     string boardId = (string)insertThread.BoardId;
                                     if (boardId != null)
                                     {
@@ -1031,6 +1030,7 @@ namespace BelmeTia.ViewModels
                                             insertThread.Board = board;
                                         }
                                     }
+                                    IdxManager.applyIdxInfo(insertThread);
                                 }
 
                                 // 並列制御
