@@ -126,7 +126,8 @@ namespace BelmeTia
                 this.MainWindow.DataContext = new MainWindowVm();
             };
             // Waits off the UI thread so the dialog stays responsive; WaitForExit blocks without
-            // limit if the reader refuses to close.
+            // limit if the reader refuses to close, so the thread is a background one that ends
+            // with the app.
             System.Threading.Thread thread = new System.Threading.Thread(() =>
             {
                 _processFileName = targetProcess.MainModule.FileName;
@@ -137,6 +138,7 @@ namespace BelmeTia
                     dialog.Close();
                 }));
             });
+            thread.IsBackground = true;
             dialog.Show();
             thread.Start();
         }

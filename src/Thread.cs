@@ -94,7 +94,7 @@ namespace BelmeTia
                 {
                 }
             }
-            else if(Uri.Segments.Length > 4 && Uri.Host.Contains(".2ch.") && Uri.Segments[2] == "kako/" && Uri.Segments[3].Length == 5)
+            else if(Uri.Segments.Length > 5 && Uri.Host.Contains(".2ch.") && Uri.Segments[2] == "kako/" && Uri.Segments[3].Length == 5)
             {
                 Server = Uri.Host;
                 BoardId = Uri.Segments[1].TrimEnd('/');
@@ -435,6 +435,7 @@ namespace BelmeTia
                         {
                             this.setAbnValue(pp, 0);
                         }
+                        Posts.Clear();
                     }
 
                     var maxPostNumber = Math.Max(LocalCount, recordedCount);

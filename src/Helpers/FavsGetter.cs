@@ -324,12 +324,16 @@ namespace BelmeTia.Helpers
                         newXElement.SetAttributeValue("name", folderName);
                         newXElement.SetAttributeValue("expanded", "true");
 
-                        newDir = new DirItem(newXElement);
+                        newDir = new DirItem(newXElement) { Name = folderName };
                     }
 
                     if (Utils.attr(el, "s") != "n")
                     {
                         mergeRecurse(el, newDir, entities, boardEntities);
+                    }
+                    else
+                    {
+                        addThreadsRecurse(newDir);
                     }
 
                     newItem = newDir;
@@ -457,6 +461,21 @@ namespace BelmeTia.Helpers
             }
 
             #endregion
+        }
+
+        private void addThreadsRecurse(DirItem dir)
+        {
+            foreach (var child in dir.Childs)
+            {
+                if (child is ThreadItem)
+                {
+                    _threads.Add(((ThreadItem)child).Thread);
+                }
+                else if (child is DirItem)
+                {
+                    addThreadsRecurse((DirItem)child);
+                }
+            }
         }
     }
 }

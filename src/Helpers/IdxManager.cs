@@ -97,6 +97,7 @@ namespace BelmeTia.Helpers
                 return false;
             }
 
+            bool readMarkCorrected = false;
             using (FileStream stream = idxFile.OpenRead())
             {
                 using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding("Shift_JIS")))
@@ -160,18 +161,22 @@ namespace BelmeTia.Helpers
                         }
 
                         // The read mark is never allowed to fall behind the viewed position; when
-                        // it has, the corrected value is written straight back. That write takes
-                        // App.SyncObject, so a caller already holding that lock is re-entered on
-                        // the same thread, which Monitor allows.
+                        // it has, the corrected value is written back once the .idx is closed.
+                        // That write takes App.SyncObject, so a caller already holding that lock
+                        // is re-entered on the same thread, which Monitor allows.
                         if (thread.LastReadPosition < thread.CurrentPosition)
                         {
                             thread.LastReadPosition = thread.CurrentPosition;
-                            IdxManager.Write(thread, false);
+                            readMarkCorrected = true;
                         }
                     }
                 }
             }
 
+            if (readMarkCorrected)
+            {
+                IdxManager.Write(thread, false);
+            }
             return true;
         }
 
@@ -329,6 +334,8 @@ namespace BelmeTia.Helpers
                         return;
                     }
 
+                    // Uncommitted, the delete is rolled back when the connection closes.
+                    SQLiteTransaction transaction = sqlite.BeginTransaction();
 
                     using (SQLiteCommand sqliteCmd = sqlite.CreateCommand())
                     {
@@ -358,6 +365,7 @@ namespace BelmeTia.Helpers
                         sqliteCmd.ExecuteNonQuery();
                         Console.WriteLine(thread.Title + ":" + thread.CurrentPosition + ", " + (thread.LocalCount - thread.LastReadPosition));
                     }
+                    transaction.Commit();
                 }
 
             }

@@ -30,11 +30,11 @@ namespace BelmeTia.Helpers
                         var buf = reader.ReadLine();
                         // Tab lines hold at least four tabs; the URL is field 0 and the title
                         // field 7, with "&&" unescaped to "&". A line with four to six tabs has no
-                        // field 7 and throws.
+                        // field 7 and gets an empty title.
                         if (buf.Count(c => c == '\t') > 3)
                         {
                             var strs = buf.Split('\t');
-                            var thread = new BelmeTia.Thread(strs[0], strs[7].Replace("&&", "&"));
+                            var thread = new BelmeTia.Thread(strs[0], strs.Length > 7 ? strs[7].Replace("&&", "&") : "");
                             thread.Line = buf;
                             _threads.Add(thread);
                         }

@@ -24,14 +24,17 @@ namespace BelmeTia.Helpers {
         }
 
         /// <summary>
-        /// A URI already fetched this run returns at once, even if that fetch failed.
+        /// A URI already fetched this run returns at once, even if that fetch failed. The sync
+        /// merges threads in parallel tasks, so the shared set is locked.
         /// </summary>
         public void loadFromInternet(Thread thread, bool useKuma, bool isKumaMode = false)
         {
-            if (loadedUrls.Contains(thread.Uri)) {
-                return;
+            lock (loadedUrls) {
+                if (loadedUrls.Contains(thread.Uri)) {
+                    return;
+                }
+                loadedUrls.Add(thread.Uri);
             }
-            loadedUrls.Add(thread.Uri);
             _update(thread, useKuma, isKumaMode, true);
         }
 
@@ -75,9 +78,20 @@ namespace BelmeTia.Helpers {
                 }
             }
 
-            // GetResponse throws on 4xx and 5xx statuses, so the branches below that test those
-            // codes may never be reached.
-            response = (HttpWebResponse)req.GetResponse();
+            // GetResponse throws on 304 and on 4xx and 5xx statuses; the response it carries is
+            // taken so that the branches below can test those codes.
+            try
+            {
+                response = (HttpWebResponse)req.GetResponse();
+            }
+            catch (WebException e)
+            {
+                response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
+            }
             stream = response.GetResponseStream();
 
             if (thread.Is2ch)
@@ -186,12 +200,12 @@ namespace BelmeTia.Helpers {
                     if (fst)
                     {
                         // Only the first line is checked. Without a "<>" separator it is not
-                        // thread data, so the cache server is tried once. The loop then reads to
-                        // the end without further checks.
+                        // thread data, so the cache server is tried once where it may be used.
+                        // The loop then reads to the end without further checks.
                         if (!cur.Contains("<>"))
                         {
                             Console.WriteLine("NON <>" + cur);
-                            if (canRetry)
+                            if (canRetry && canUseKuma)
                             {
                                 thread.State = 3;
                                 thread.LastModified = null;

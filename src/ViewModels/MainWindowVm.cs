@@ -527,9 +527,8 @@ namespace BelmeTia.ViewModels
         /// <returns></returns>
         private DirectoryInfo loadLogBaseFolder()
         {
-            // The returned folder, which is also the one given to the Idx manager, is always the
-            // browser folder. A custom log path found in the ini only changes the LogBaseFolder
-            // display text, and only when that directory exists.
+            // The returned folder, which is also the one given to the Idx manager, is the browser
+            // folder unless the ini names a custom log path whose directory exists.
             DirectoryInfo defaultFolder = _appDir; // デフォルトではJaneのフォルダと言うことになっています。
             if (_appDir != null)
             {
@@ -541,6 +540,7 @@ namespace BelmeTia.ViewModels
                     if (customLogBaseFolder.Exists)
                     {
                         _logBaseFolder = customLogBaseFolder;
+                        defaultFolder = customLogBaseFolder;
                     }
                 }
             }

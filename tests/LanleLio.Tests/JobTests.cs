@@ -129,6 +129,12 @@ namespace LanleLio.Tests
             var boardEntities = new Dictionary<string, Tuple<string, string>> { { "3", Tuple.Create("http://news.2ch.net/newsplus/", "ニュース速報+") } };
 
             favs.Merge(group, entities, boardEntities);
+            var request = new StringBuilder();
+            favs.createRequestXML(request, new Dictionary<string, Thread>(), false);
+            Assert.Contains("<dir name=\"新しいフォルダ\">", request.ToString());
+            favs.Merge(XElement.Parse("<thread_group><dir name=\"フォルダ\"><th id=\"1\" /></dir><dir name=\"新しいフォルダ\" s=\"n\" /><bd id=\"3\" /></thread_group>"),
+                entities, boardEntities);
+            Assert.Equal(new[] { FavUrl, NewUrl }, favs.GetFavThreads().Select(t => t.Uri.ToString()));
             tabs.Save(new[] { added, tabThreads[0] });
             favs.Save(new ObservableCollection<Thread>(favs.GetFavThreads()));
 

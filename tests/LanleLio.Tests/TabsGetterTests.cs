@@ -14,12 +14,12 @@ namespace LanleLio.Tests
         [Fact]
         public void SessionTitlesUnescapeAndOtherLinesFollowTheTabs()
         {
-            folder.Write("session.dat", "[window]\n" + Url + "\t1\t2\t3\t4\t5\t6\tA&&B\n");
+            folder.Write("session.dat", "[window]\n" + Url + "\t1\t2\t3\t4\t5\t6\tA&&B\n" + Url + "\t1\t2\t3\t4\n");
             var tabs = new TabsGetter();
             tabs.Load(folder.Dir);
 
-            Assert.Equal("A&B", tabs.GetTabThreads().Single().Title);
-            tabs.Save(tabs.GetTabThreads().ToList());
+            Assert.Equal(new[] { "A&B", "" }, tabs.GetTabThreads().Select(t => t.Title));
+            tabs.Save(tabs.GetTabThreads().Take(1).ToList());
             Assert.Equal(Url + "\t10\t10\t830\t590\t1\t1\tA&&B\n[window]\n", folder.Read("session.dat"));
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Xml.Linq;
@@ -27,6 +28,14 @@ namespace LanleLio.Tests
 
             Assert.Equal(new[] { server, boardId, id }, new[] { thread.Server, thread.BoardId, thread.Id });
             Assert.Equal(new[] { boardId, server }, new[] { thread.Board.Id, thread.Board.Host });
+        }
+
+        [Fact]
+        public void ArchiveUrlWithoutItsFileHasNoId()
+        {
+            var thread = new Thread("http://piza.2ch.net/tech/kako/1006/10061/");
+
+            Assert.Null(thread.Id);
         }
 
         [Theory]
@@ -167,6 +176,24 @@ namespace LanleLio.Tests
 
             Assert.Equal(new[] { 100, 80, 90 }, new[] { thread.LocalCount, thread.CurrentPosition, thread.LastReadPosition });
             Assert.True(thread.becomeUnreadByUpdate);
+        }
+
+        [Fact]
+        public void MergeOfReadPostsReplacesTheOldOnes()
+        {
+            var thread = Read(10, 5, 5);
+            thread.Posts.AddRange(new[] { 2, 3 });
+
+            // The merge ends in IdxManager.Write, which needs WPF's App: under Mono it throws there,
+            // after the posts are merged.
+            try
+            {
+                thread.Merge(XElement.Parse("<th url=\"x\" s=\"u\" read=\"5\" now=\"6\" count=\"10\" rl_post=\"3,4\" />"), false, false, null, null);
+            }
+            catch (Exception) { }
+
+            Assert.Equal(new[] { 3, 4 }, thread.Posts);
+            Assert.Equal(new byte[] { 0, 0, 8, 8 }, thread.AbnList);
         }
     }
 }
