@@ -42,7 +42,7 @@ namespace BelmeTia
             // Marks handled so the app keeps running; it shuts down only when the dialog returns
             // OK.
             e.Handled = true;
-            if (ShowMessageExeption(e.Exception, "エラー") == MessageBoxResult.OK)
+            if (ShowMessageException(e.Exception, "エラー") == MessageBoxResult.OK)
             {
                 this.Shutdown();
             }
@@ -50,13 +50,13 @@ namespace BelmeTia
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            ShowMessageExeption((Exception)e.ExceptionObject, "エラー");
+            ShowMessageException((Exception)e.ExceptionObject, "エラー");
             // Non-UI thread exceptions cannot be recovered, so the process exits after the
             // message.
             Environment.Exit(-1);
         }
 
-        private MessageBoxResult ShowMessageExeption(Exception e, string message)
+        private MessageBoxResult ShowMessageException(Exception e, string message)
         {
             string msg = String.Format("{0}", e.GetType().Name + ":\n" +
                               e.Message + "\n\nスタックトレース:\n" +

@@ -11,9 +11,9 @@ namespace BelmeTia
     /// </summary>
     public class Category : ViewModelBase
     {
-        public Category(String p)
+        public Category(String name)
 		{
-            this.Name = p;
+            this.Name = name;
             Boards = new ObservableCollection<Board>();
         }
 

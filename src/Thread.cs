@@ -49,7 +49,7 @@ namespace BelmeTia
             }
             catch (UriFormatException)
             {
-                //再w定すれば大丈夫
+                //再設定すれば大丈夫
                 this.Uri = new Uri("http://unknown.2ch.net/test/read.cgi/board/1348453140/");
                 BoardId = "board";
                 Server = "unkown.2ch.net";
@@ -65,10 +65,10 @@ namespace BelmeTia
                 {
                     // Segments keep their trailing slash, hence each Substring drops the last
                     // character.
-                    String board = Uri.Segments[3];
-                    Server = Uri.Host + "/" + board.Substring(0, board.Length - 1);
+                    String category = Uri.Segments[3];
+                    Server = Uri.Host + "/" + category.Substring(0, category.Length - 1);
                     BoardId = Uri.Segments[4].Substring(0, Uri.Segments[4].Length - 1);
-                    BoardName = board.Substring(0, board.Length - 1);
+                    ShitarabaCategory = category.Substring(0, category.Length - 1);
                     Id = Uri.Segments[5].Substring(0, Uri.Segments[5].Length - 1);
                 }
                 catch (IndexOutOfRangeException)
@@ -142,32 +142,32 @@ namespace BelmeTia
         /// Rebuilds the read URL from stored parts; for Shitaraba the host carries "host/category",
         /// which is split to form the bbs path.
         /// </summary>
-        public Thread(String name, String board, String boardName, String datname, String host)
+        public Thread(String name, String boardId, String boardName, String datname, String host)
             : this()
         {
-            String url = "http://" + host + "/test/read.cgi/" + board + "/" + datname + "/";
+            String url = "http://" + host + "/test/read.cgi/" + boardId + "/" + datname + "/";
             
-            Board = new Board(board, host);
+            Board = new Board(boardId, host);
             Board.Name = boardName;
             
             if (host.Contains("livedoor.jp") || host.Contains("jbbs.shitaraba.net"))
             {
-                var _ = host.Split('/');
-                String _host = "";
-                String _boardName = "";
+                var hostParts = host.Split('/');
+                String hostName = "";
+                String category = "";
                 // A host without a slash leaves both parts empty, producing a URL without host
                 // that falls into the catch.
-                if (_.Length > 1)
+                if (hostParts.Length > 1)
                 {
-                    _host = _[0];
-                    _boardName = _[1];
+                    hostName = hostParts[0];
+                    category = hostParts[1];
                 }
-                BoardName = _boardName;
-                url = "http://" + _host + "/bbs/read.cgi/" + _boardName + "/" + board + "/" + datname + "/";
+                ShitarabaCategory = category;
+                url = "http://" + hostName + "/bbs/read.cgi/" + category + "/" + boardId + "/" + datname + "/";
             }
             else if (host.Contains("machi.to"))
             {
-                url = "http://" + host + "/bbs/read.cgi/" + board + "/" + datname + "/";
+                url = "http://" + host + "/bbs/read.cgi/" + boardId + "/" + datname + "/";
             }
             try
             {
@@ -175,14 +175,14 @@ namespace BelmeTia
             }
             catch(UriFormatException)
             {
-                //再w定すれば大丈夫
-                Uri = new Uri("http://unknown.2ch.net/test/read.cgi/" + board + "/" + datname + "/");
+                //再設定すれば大丈夫
+                Uri = new Uri("http://unknown.2ch.net/test/read.cgi/" + boardId + "/" + datname + "/");
                 host = "unkown.2ch.net";
             }
                 // Server keeps the full host text, including any category suffix, rather than the
                 // split host.
                 Title  = name;
-                BoardId = board;
+                BoardId = boardId;
                 Server = host;
                 Id = datname;
         }
@@ -426,29 +426,29 @@ namespace BelmeTia
 
                 if (readPosts != null)
                 {
-                    var p = Crypt.decPosts(readPosts, url);
+                    var syncedPosts = Crypt.decPosts(readPosts, url);
 
                     //一時置き換える
                     if (s.Value != "a")
                     {
-                        foreach (int pp in Posts)
+                        foreach (int post in Posts)
                         {
-                            this.setAbnValue(pp, 0);
+                            this.setAbnValue(post, 0);
                         }
                         Posts.Clear();
                     }
 
                     var maxPostNumber = Math.Max(LocalCount, recordedCount);
-                    foreach (int pp in p)
+                    foreach (int post in syncedPosts)
                     {
                         // Post numbers outside 1..max(local, recorded) are ignored, so a corrupt
                         // list cannot grow AbnList without bound.
-                        if (pp < 1 || pp > maxPostNumber)
+                        if (post < 1 || post > maxPostNumber)
                         {
                             continue;
                         }
-                        Posts.Add(pp);
-                        setAbnValue(pp, 8);
+                        Posts.Add(post);
+                        setAbnValue(post, 8);
                     }
                 }
 
@@ -648,7 +648,7 @@ namespace BelmeTia
             {
                 // Shitaraba and machi fetch by range starting after the last local post, e.g.
                 // LocalCount 50 requests "51-".
-                return "http://jbbs.shitaraba.net/bbs/rawmode.cgi/" + this.BoardName + "/" + BoardId + "/" + Id + "/" + (LocalCount + 1) + "-";
+                return "http://jbbs.shitaraba.net/bbs/rawmode.cgi/" + this.ShitarabaCategory + "/" + BoardId + "/" + Id + "/" + (LocalCount + 1) + "-";
             }
             else if(IsMachi)
             {
@@ -716,7 +716,7 @@ namespace BelmeTia
         public int State { get; set; }
 
 		public List<byte> AbnList { get; set; }
-        public string BoardName { get; set; }
+        public string ShitarabaCategory { get; set; }
         public string LastFetch { get; set; }
     }
 }

@@ -62,13 +62,13 @@ namespace BelmeTia.Helpers
             }
         }
 
-        public Board GetBoardById(string host)
+        public Board GetBoardById(string id)
         {
-            if (host == null) { return null; }
+            if (id == null) { return null; }
 
-            if (_idToBoardMap.ContainsKey(host))
+            if (_idToBoardMap.ContainsKey(id))
             {
-                return _idToBoardMap[host];
+                return _idToBoardMap[id];
             }
             else
             {

@@ -229,18 +229,18 @@ namespace BelmeTia.Helpers
             }
 
             {
-                var list2 = new List<string>();
+                var parts = new List<string>();
 
                 byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
 
-                foreach (var p in posts)
+                foreach (var post in posts)
                 {
-                    list2.Add((cryptLevel > 0) ?
-                        Crypt.enc(Convert.ToString(p), iv) :
-                        Convert.ToString(p));
+                    parts.Add((cryptLevel > 0) ?
+                        Crypt.enc(Convert.ToString(post), iv) :
+                        Convert.ToString(post));
                 }
 
-                return string.Join(",", list2);
+                return string.Join(",", parts);
             }
         }
 
@@ -251,27 +251,27 @@ namespace BelmeTia.Helpers
                 return Enumerable.Empty<int>();
             }
 
-            var list1 = postsStr.Split(',');
+            var parts = postsStr.Split(',');
 
             {
-                var list2 = new List<int>();
+                var posts = new List<int>();
 
                 byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
 
-                foreach (var po in list1)
+                foreach (var part in parts)
                 {
-                    string p = po;
+                    string text = part;
                     if (cryptLevel > 0)
                     {
-                        p = Crypt.dec(po, iv);
+                        text = Crypt.dec(part, iv);
                     }
-                    int k;
-                    if (int.TryParse(p, out k))
+                    int post;
+                    if (int.TryParse(text, out post))
                     {
-                        list2.Add(k);
+                        posts.Add(post);
                     }
                 }
-                return list2;
+                return posts;
             }
         }
 

@@ -219,25 +219,25 @@ namespace BelmeTia.Helpers
             }
             else if (element.Name == "item")
             {
-                var threadName = Utils.attr(element, "name");
-                var categoryName = Utils.attr(element, "board");
-                var hostSub = Utils.attr(element, "bbs");
+                var name = Utils.attr(element, "name");
+                var boardName = Utils.attr(element, "board");
+                var boardId = Utils.attr(element, "bbs");
                 var datName = Utils.attr(element, "datname");
-                var hostId = Utils.attr(element, "host");
+                var host = Utils.attr(element, "host");
 
                 if (string.IsNullOrEmpty(datName))
                 {
                     var boardItem = new BoardItem(element);
 
-                    boardItem.Name = threadName;
-                    boardItem.Url = "http://" + hostId + "/" + hostSub + "/";
+                    boardItem.Name = name;
+                    boardItem.Url = "http://" + host + "/" + boardId + "/";
 
                     return boardItem;
                 }
 
                 var threadItem = new ThreadItem(element);
 
-                var thread = new Thread(threadName, hostSub, categoryName, datName, hostId);
+                var thread = new Thread(name, boardId, boardName, datName, host);
 
                 thread.Path = path;
 

@@ -123,7 +123,8 @@ namespace BelmeTia.Helpers
                         thread.Title = lines[0];
                         int i = 0;
                         // An unparsable count becomes -1, which later stops
-                        // writeThreadInfoToBoardDB from touching the database.
+                        // writeThreadInfoToBoardDB and writeThreadInfoToQmergeDB from touching
+                        // the database.
                         if (int.TryParse(lines[2], out i))
                         {
                             thread.LocalCount = i;
@@ -215,7 +216,7 @@ namespace BelmeTia.Helpers
             else
             {
                 // write thread info to qmerge3.db
-                writeThreadInfoToBoardDB(thread, xenoSqlFile);
+                writeThreadInfoToQmergeDB(thread, xenoSqlFile);
             }
 
 
@@ -284,7 +285,7 @@ namespace BelmeTia.Helpers
         /// Replaces this thread's row in the qmerge3.db thread table, looked up through the board
         /// named "&lt;category&gt;\&lt;board&gt;". Any database error is swallowed.
         /// </summary>
-        private static void writeThreadInfoToBoardDB(Thread thread, FileInfo xenoSqlFile)
+        private static void writeThreadInfoToQmergeDB(Thread thread, FileInfo xenoSqlFile)
         {
             // -1 means the read mark could not be parsed, and nothing is written.
             if (thread.LastReadPosition == -1)

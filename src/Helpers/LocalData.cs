@@ -110,7 +110,7 @@ namespace BelmeTia.Helpers
 
         static private void SaveThreadInfoData(ThreadInfoData data)
         {
-            DataContractJsonSerializer serializer_in =
+            DataContractJsonSerializer serializer =
                 new DataContractJsonSerializer(typeof(ThreadInfoData));
             try
             {
@@ -119,7 +119,7 @@ namespace BelmeTia.Helpers
                 // content.
                 using (Stream stream = fileInfo != null && fileInfo.Exists ? fileInfo.Open(FileMode.Truncate, FileAccess.Write) : fileInfo.Create())
                 {
-                    serializer_in.WriteObject(stream, data);
+                    serializer.WriteObject(stream, data);
                 }
             }
             catch (Exception e)
@@ -132,7 +132,7 @@ namespace BelmeTia.Helpers
 
         static public ThreadInfoData OpenThreadInfoData()
         {
-            DataContractJsonSerializer serializer_in =
+            DataContractJsonSerializer serializer =
                 new DataContractJsonSerializer(typeof(ThreadInfoData));
             try
             {
@@ -142,7 +142,7 @@ namespace BelmeTia.Helpers
                 // gives null.
                 using (Stream stream = fileInfo != null && fileInfo.Exists ? fileInfo.OpenRead() : fileInfo.Create())
                 {
-                    return (ThreadInfoData)serializer_in.ReadObject(stream);
+                    return (ThreadInfoData)serializer.ReadObject(stream);
                 }
 
             }

@@ -192,12 +192,12 @@ namespace BelmeTia.Helpers {
                 // Skips the single overlap byte. This assumes the newline is one byte in the
                 // thread encoding.
                 mem.Seek(isResumed ? 1 : 0, SeekOrigin.Begin);
-                bool fst = true;
+                bool isFirstLine = true;
                 StreamReader r = new StreamReader(mem, encoding);
                 while (!r.EndOfStream)
                 {
                     var cur = r.ReadLine();
-                    if (fst)
+                    if (isFirstLine)
                     {
                         // Only the first line is checked. Without a "<>" separator it is not
                         // thread data, so the cache server is tried once where it may be used.
@@ -215,7 +215,7 @@ namespace BelmeTia.Helpers {
                         }
                         else
                         {
-                            fst = false;
+                            isFirstLine = false;
                         }
                     }
                 }

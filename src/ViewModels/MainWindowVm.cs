@@ -478,8 +478,8 @@ namespace BelmeTia.ViewModels
             _tabsGetter.Load(drarovik2chFileInfo.Directory);
             if (_tabsGetter.IsLoaded)
             {
-                IEnumerable<Thread> _tabThreads = _tabsGetter.GetTabThreads();
-                foreach (Thread t in _tabThreads)
+                IEnumerable<Thread> tabThreads = _tabsGetter.GetTabThreads();
+                foreach (Thread t in tabThreads)
                 {
                     TabThreads.Add(t);
 
@@ -504,8 +504,8 @@ namespace BelmeTia.ViewModels
             _favsGetter.BoardListReader = _boardListReader;
             if (_favsGetter.IsLoaded)
             {
-                IEnumerable<Thread> _favThreads = _favsGetter.GetFavThreads();
-                foreach (Thread t in _favThreads)
+                IEnumerable<Thread> favThreads = _favsGetter.GetFavThreads();
+                foreach (Thread t in favThreads)
                 {
                     FavThreads.Add(t);
                     if (t.BoardId != null)
@@ -529,7 +529,7 @@ namespace BelmeTia.ViewModels
         {
             // The returned folder, which is also the one given to the Idx manager, is the browser
             // folder unless the ini names a custom log path whose directory exists.
-            DirectoryInfo defaultFolder = _appDir; // デフォルトではJaneのフォルダと言うことになっています。
+            DirectoryInfo logBaseFolder = _appDir; // デフォルトではJaneのフォルダと言うことになっています。
             if (_appDir != null)
             {
                 // ini探し
@@ -540,13 +540,13 @@ namespace BelmeTia.ViewModels
                     if (customLogBaseFolder.Exists)
                     {
                         _logBaseFolder = customLogBaseFolder;
-                        defaultFolder = customLogBaseFolder;
+                        logBaseFolder = customLogBaseFolder;
                     }
                 }
             }
-            IdxManager.setLogBaseFolder(defaultFolder);
+            IdxManager.setLogBaseFolder(logBaseFolder);
             OnPropertyChanged("LogBaseFolder");
-            return defaultFolder;
+            return logBaseFolder;
         }
 
         /// <summary>
@@ -978,7 +978,7 @@ namespace BelmeTia.ViewModels
                     if (childEmt.Name == "entities")
                     {
                         // datの並列分
-                        int parallelDatDowloadCount=5;
+                        int parallelDatDownloadCount=5;
 
                         List<Task> tasks = new List<Task>();
 
@@ -1046,7 +1046,7 @@ namespace BelmeTia.ViewModels
                                     int count = tasks.Count;
                                     activeTaskArrayBeforeLocking = tasks.ToArray();
 
-                                    if (count >= parallelDatDowloadCount)
+                                    if (count >= parallelDatDownloadCount)
                                     {
                                         Task.WaitAny(activeTaskArrayBeforeLocking);
                                     }
@@ -1158,12 +1158,12 @@ namespace BelmeTia.ViewModels
                             string categoryValue = categoryAttr.Value;
                             if (categoryValue == "open")
                             {
-                                string idxAttrValue=  Utils.attr(childEmt, "s", null);
+                                string groupState=  Utils.attr(childEmt, "s", null);
 
                                 // s="n" on the open group means the tabs did not change on the
                                 // server, so the local TabThreads are kept. The restart URL is
                                 // then still passed to the browser.
-                                if(idxAttrValue=="n")
+                                if(groupState=="n")
                                 {
                                     // 開いているスレだから開かない。
                                     _shouldSetUrlArg=true;
@@ -1216,9 +1216,9 @@ namespace BelmeTia.ViewModels
                             {
                                 // s="n" means the favourites did not change on the server, so the
                                 // local list stays as it is.
-                                string idxAttrValue=  Utils.attr(childEmt, "s", null);
+                                string groupState=  Utils.attr(childEmt, "s", null);
 
-                                if(idxAttrValue=="n")
+                                if(groupState=="n")
                                 {
                                     // お気に入りスレだから開かない。
                                     continue;
