@@ -58,9 +58,9 @@ namespace BelmeTia
 
         private MessageBoxResult ShowMessageException(Exception e, string message)
         {
-            string msg = String.Format("{0}", e.GetType().Name + ":\n" +
-                              e.Message + "\n\nスタックトレース:\n" +
-                              e.StackTrace + "\n\n(Ctrl + Cでコピー)");
+            string msg = e.GetType().Name + ":\n" +
+                         e.Message + "\n\nスタックトレース:\n" +
+                         e.StackTrace + "\n\n(Ctrl + Cでコピー)";
 
             return MessageBox.Show(msg, message, MessageBoxButton.OK, MessageBoxImage.Error);
         }

@@ -26,8 +26,6 @@ namespace BelmeTia
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            var model = this.DataContext;
-            var verInfo = new StringBuilder();
             var ver = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             var verStr = ver.FileMajorPart + "." + ver.FileMinorPart;
             // ビルド番号はリリースバージョンだけに表示する。
@@ -61,7 +59,7 @@ namespace BelmeTia
             if (e.MiddleButton == MouseButtonState.Pressed)
             {
                 // The sender must be a DataGridRow whose Item is a Thread, or the cast throws.
-                var dr = ((DataGridRow)sender);
+                var dr = (DataGridRow)sender;
                 dynamic model = this.DataContext;
                 model.DeleteTabThreadsCommand.Execute(new List<Thread>() { (Thread)dr.Item });
             }

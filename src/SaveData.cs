@@ -128,10 +128,10 @@ namespace BelmeTia
                     SaveData rObj = (SaveData)ser.ReadObject(stream);
                     // Older files may lack these nullable members; missing ones are restored to
                     // the constructor defaults.
-                    if (!rObj.FetchShitaraba.HasValue || !rObj.FetchShitaraba.HasValue) {
+                    if (!rObj.FetchShitaraba.HasValue) {
                         rObj.FetchShitaraba = true;
                     }
-                    if (!rObj.FetchMachi.HasValue || !rObj.FetchMachi.HasValue) {
+                    if (!rObj.FetchMachi.HasValue) {
                         rObj.FetchMachi = true;
                     }
                     if (rObj.TabStruct == null) {

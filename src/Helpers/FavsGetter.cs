@@ -44,7 +44,7 @@ namespace BelmeTia.Helpers
     </dir>
   </dir>
              */
-            sb.AppendLine(string.Format("<dir name=\"{0}\">", SecurityElement.Escape(Crypt.encFolder(Convert.ToString(Name)))));
+            sb.AppendLine(string.Format("<dir name=\"{0}\">", SecurityElement.Escape(Crypt.encFolder(Name))));
 
             foreach (var child in Childs)
             {
@@ -87,8 +87,8 @@ namespace BelmeTia.Helpers
         public override void setXML(StringBuilder sb, Dictionary<string /*datID*/, Thread> allThreads, bool syncPosts)
         {
             sb.Append(string.Format("<bd url=\"{0}\" title=\"{1}\" />",
-                SecurityElement.Escape(Crypt.encUrl(this.Url.ToString())),
-                SecurityElement.Escape(Crypt.encTitle(this.Name, this.Url.ToString()))));
+                SecurityElement.Escape(Crypt.encUrl(this.Url)),
+                SecurityElement.Escape(Crypt.encTitle(this.Name, this.Url))));
         }
 
         public string Name { get; set; }
@@ -259,13 +259,12 @@ namespace BelmeTia.Helpers
 
             var f = new FileInfo(_appDir.FullName + "\\favorites.dat");
 
-            string xStr;
-            xStr = _xdoc.ToString();
+            string xStr = _xdoc.ToString();
             xStr = xStr.Replace("&lt;", "<").Replace("&gt;", ">");
 
             using (TextWriter tw = new StreamWriter(f.Open(FileMode.Truncate, FileAccess.Write), Encoding.GetEncoding("shift_jis")))
             {
-                tw.Write(xStr.ToString());
+                tw.Write(xStr);
             }
         }
 
@@ -417,37 +416,36 @@ namespace BelmeTia.Helpers
 
                     if (!alreadyExist)
                     {
-                        var thread2 = thread;
-                        IdxManager.applyIdxInfo(thread2);
+                        IdxManager.applyIdxInfo(thread);
 
-                        var board = BoardListReader.GetBoardById(thread2.BoardId);
+                        var board = BoardListReader.GetBoardById(thread.BoardId);
 
                         if (board != null)
                         {
-                            thread2.Board = board;
+                            thread.Board = board;
                         }
 
                         newXElement = new XElement("item");
 
-                        newXElement.SetAttributeValue("name", thread2.Title);
+                        newXElement.SetAttributeValue("name", thread.Title);
 
-                        if (thread2.Board != null)
+                        if (thread.Board != null)
                         {
-                            if (thread2.Board.Category != null)
+                            if (thread.Board.Category != null)
                             {
-                                newXElement.SetAttributeValue("category", thread2.Board.Category.Name);
+                                newXElement.SetAttributeValue("category", thread.Board.Category.Name);
                             }
 
-                            newXElement.SetAttributeValue("board", thread2.Board.Name);
-                            newXElement.SetAttributeValue("host", thread2.Board.Host);
-                            newXElement.SetAttributeValue("bbs", thread2.Board.Id);
+                            newXElement.SetAttributeValue("board", thread.Board.Name);
+                            newXElement.SetAttributeValue("host", thread.Board.Host);
+                            newXElement.SetAttributeValue("bbs", thread.Board.Id);
                         }
 
-                        newXElement.SetAttributeValue("datname", thread2.Id);
+                        newXElement.SetAttributeValue("datname", thread.Id);
 
                         newThreadItem = new ThreadItem(newXElement);
-                        newThreadItem.Thread = thread2;
-                        newThread = thread2;
+                        newThreadItem.Thread = thread;
+                        newThread = thread;
                     }
 
                     newItem = newThreadItem;

@@ -25,8 +25,7 @@ namespace BelmeTia.Helpers
         public static FileInfo getDatFile(Thread thread)
         {
             DirectoryInfo dir = openBoardDir(thread);
-            FileInfo file = openDatFile(thread, dir);
-            return file;
+            return openDatFile(thread, dir);
         }
 
         /// <summary>
@@ -447,7 +446,7 @@ namespace BelmeTia.Helpers
                 return null;
             }
 
-            var ret = (FileInfo)null;
+            FileInfo ret = null;
 
             try
             {
@@ -507,7 +506,7 @@ namespace BelmeTia.Helpers
                 return null;
             }
 
-            var ret = (DirectoryInfo)null;
+            DirectoryInfo ret = null;
 
             try
             {

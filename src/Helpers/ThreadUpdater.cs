@@ -139,8 +139,6 @@ namespace BelmeTia.Helpers {
             stream.CopyTo(mem);
             stream.Close();
             var lastModified = response.GetResponseHeader("last-modified");
-            var etag = response.GetResponseHeader("etag");
-            var length = response.GetResponseHeader("content-length");
             // Machi and Livedoor data are rebuilt into the full file, and only a 200 is handled.
             // Other statuses leave the file untouched but still update LastModified.
             if (thread.IsMachi)
@@ -264,7 +262,7 @@ namespace BelmeTia.Helpers {
                 int count = 0;
                 using (StreamReader reader = new StreamReader(datFile.OpenRead(), encoding)) {
                     while (!reader.EndOfStream) {
-                        var line = reader.ReadLine();
+                        reader.ReadLine();
                         count++;
                     }
                 }
@@ -333,7 +331,7 @@ namespace BelmeTia.Helpers {
                                 if (ee != -1) {
                                     // The length is measured from just after "mailto:" up to the
                                     // next quote.
-                                    mail = name.Substring(si + "mailto:".Length, ee - ei);
+                                    mail = name.Substring(ei, ee - ei);
                                 }
                             }
                             var date = split[3].Trim().Replace("<font size=1>", "").Replace("</font>", ""); // 2012/12/25(火) 02:56:13

@@ -405,7 +405,7 @@ namespace BelmeTia.ViewModels
             // 接続数上限を5に拡張 (defaultは2 https://msdn.microsoft.com/ja-jp/library/system.net.servicepointmanager.defaultconnectionlimit(v=vs.110).aspx)
             ServicePointManager.DefaultConnectionLimit = 5;
 
-            if(DrarovikStyleExePath!=null && !string.IsNullOrEmpty(DrarovikStyleExePath))
+            if(!string.IsNullOrEmpty(DrarovikStyleExePath))
             {
                 try
                 {
@@ -485,7 +485,7 @@ namespace BelmeTia.ViewModels
 
                     if (t.BoardId != null)
                     {
-                        string boardId = (string)t.BoardId;
+                        string boardId = t.BoardId;
                         Board board = _boardListReader.GetBoardById(boardId);
                         t.Board = board;
                     }
@@ -510,7 +510,7 @@ namespace BelmeTia.ViewModels
                     FavThreads.Add(t);
                     if (t.BoardId != null)
                     {
-                        string boardId = (string)t.BoardId;
+                        string boardId = t.BoardId;
                         Board board = _boardListReader.GetBoardById(boardId);
                         t.Board = board;
                     }
@@ -992,14 +992,11 @@ namespace BelmeTia.ViewModels
                         // ダウンロードタスクの生成
                         foreach (XElement subEmt in childEmt.Elements().ToArray())
                         {
-                            XElement element = subEmt;
                             string urlString = Crypt.decUrl(Utils.attr(subEmt, "url", null));
                             string titleString = Crypt.decTitle(Utils.attr(subEmt, "title", null), urlString);
 
 
                             string idString = Utils.attr(subEmt, "id", null);
-
-                            string idxString = Utils.attr(subEmt, "s", null);
 
                             // URLが存在しないはおかしい
                             if (urlString == null)
@@ -1021,7 +1018,7 @@ namespace BelmeTia.ViewModels
                                 {
                                     insertThread = new Thread(urlString, titleString == null ? "" : titleString);
                                     allThreads[urlString] = insertThread;
-                                    string boardId = (string)insertThread.BoardId;
+                                    string boardId = insertThread.BoardId;
                                     if (boardId != null)
                                     {
                                         Board board = _boardListReader.GetBoardById(boardId);
@@ -1056,7 +1053,6 @@ namespace BelmeTia.ViewModels
                                 // view-model properties from a worker thread while the user may be
                                 // changing them. Note that the dat flag comes from the saved
                                 // settings, not from the FetchDat property.
-                                Thread finalInsertThread = insertThread;
                                 bool shouldGetDat = _saveData.FetchDat;
                                 bool useProxy = this.UseProxy;
                                 DirectoryInfo currentDirectory=_appDir;
@@ -1076,7 +1072,7 @@ namespace BelmeTia.ViewModels
                                     {
                                         try
                                         {
-                                            finalInsertThread.Merge(element, shouldGetDat, useProxy,currentDirectory, logAction);
+                                            insertThread.Merge(subEmt, shouldGetDat, useProxy,currentDirectory, logAction);
                                         }
                                         catch
                                         {
@@ -1089,7 +1085,6 @@ namespace BelmeTia.ViewModels
                                 // throttle above from stalling.
                                 task.ContinueWith(
                                     (s) => {
-                                        TaskStatus status = task.Status;
                                         lock (syncObject)
                                         {
                                             tasks.Remove(task);
@@ -1236,12 +1231,11 @@ namespace BelmeTia.ViewModels
 
                                 foreach (Thread favTh in _favsGetter.GetFavThreads())
                                 {
-                                    Thread addThread = favTh;
                                     dispatcher.Invoke(
                                         new Action(
                                             () =>
                                             {
-                                                FavThreads.Add(addThread);
+                                                FavThreads.Add(favTh);
                                             }
                                             ), null);
                                 }
@@ -1397,7 +1391,7 @@ namespace BelmeTia.ViewModels
                         // because removing from TabThreads while enumerating a live selection
                         // would change the sequence during the loop.
                         IEnumerable<Thread> enumerable = (IEnumerable<Thread>)o;
-                        foreach (Thread obj in enumerable.ToList<Thread>())
+                        foreach (Thread obj in enumerable.ToList())
                         {
                             TabThreads.Remove(obj);
                         }
