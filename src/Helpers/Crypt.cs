@@ -228,20 +228,18 @@ namespace BelmeTia.Helpers
                 return "";
             }
 
+            var parts = new List<string>();
+
+            byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
+
+            foreach (var post in posts)
             {
-                var parts = new List<string>();
-
-                byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
-
-                foreach (var post in posts)
-                {
-                    parts.Add((cryptLevel > 0) ?
-                        Crypt.enc(Convert.ToString(post), iv) :
-                        Convert.ToString(post));
-                }
-
-                return string.Join(",", parts);
+                parts.Add((cryptLevel > 0) ?
+                    Crypt.enc(Convert.ToString(post), iv) :
+                    Convert.ToString(post));
             }
+
+            return string.Join(",", parts);
         }
 
         public static IEnumerable<int> decPosts(string postsStr, string url)
@@ -253,26 +251,24 @@ namespace BelmeTia.Helpers
 
             var parts = postsStr.Split(',');
 
+            var posts = new List<int>();
+
+            byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
+
+            foreach (var part in parts)
             {
-                var posts = new List<int>();
-
-                byte[] iv = xor(genIvBytes(reverse(url)), postXorPattern);
-
-                foreach (var part in parts)
+                string text = part;
+                if (cryptLevel > 0)
                 {
-                    string text = part;
-                    if (cryptLevel > 0)
-                    {
-                        text = Crypt.dec(part, iv);
-                    }
-                    int post;
-                    if (int.TryParse(text, out post))
-                    {
-                        posts.Add(post);
-                    }
+                    text = Crypt.dec(part, iv);
                 }
-                return posts;
+                int post;
+                if (int.TryParse(text, out post))
+                {
+                    posts.Add(post);
+                }
             }
+            return posts;
         }
 
         static byte[] xor(byte[] bytes, byte pattern)
@@ -325,15 +321,12 @@ namespace BelmeTia.Helpers
             if (keyBytes == null) { return textToDecrypt; }
 
             var aesCsp = new AesCryptoServiceProvider();
-
-            {
-                aesCsp.Mode = CipherMode.CBC;
-                aesCsp.Padding = PaddingMode.PKCS7;
-                aesCsp.KeySize = 128;
-                aesCsp.BlockSize = 128;
-                aesCsp.IV = ivBytes; // 16bytes固定
-                aesCsp.Key = keyBytes;
-            };
+            aesCsp.Mode = CipherMode.CBC;
+            aesCsp.Padding = PaddingMode.PKCS7;
+            aesCsp.KeySize = 128;
+            aesCsp.BlockSize = 128;
+            aesCsp.IV = ivBytes; // 16bytes固定
+            aesCsp.Key = keyBytes;
 
             byte[] decBuffer;
             try
@@ -364,15 +357,12 @@ namespace BelmeTia.Helpers
             if (keyBytes == null) { return textToEncrypt; }
 
             var aesCsp = new AesCryptoServiceProvider();
-
-            {
-                aesCsp.Mode = CipherMode.CBC;
-                aesCsp.Padding = PaddingMode.PKCS7;
-                aesCsp.KeySize = 128;
-                aesCsp.BlockSize = 128;
-                aesCsp.IV = ivBytes; // 16bytes固定
-                aesCsp.Key = keyBytes;
-            };
+            aesCsp.Mode = CipherMode.CBC;
+            aesCsp.Padding = PaddingMode.PKCS7;
+            aesCsp.KeySize = 128;
+            aesCsp.BlockSize = 128;
+            aesCsp.IV = ivBytes; // 16bytes固定
+            aesCsp.Key = keyBytes;
 
             
             byte[] encBuffer = System.Text.Encoding.UTF8.GetBytes(textToEncrypt);

@@ -157,7 +157,7 @@ namespace BelmeTia.Helpers
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -253,10 +253,6 @@ namespace BelmeTia.Helpers
 
         internal void Save(ObservableCollection<Thread> FavThreads)
         {
-            foreach (var kv in _elementMap)
-            {
-            }
-
             var f = new FileInfo(_appDir.FullName + "\\favorites.dat");
 
             string xStr = _xdoc.ToString();

@@ -369,7 +369,7 @@ namespace BelmeTia.Helpers
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //ignore
             }
@@ -409,16 +409,6 @@ namespace BelmeTia.Helpers
 
             try
             {
-                int max = thread.LocalCount;
-
-                foreach (int l in thread.Posts)
-                {
-                    if (max < l)
-                    {
-                        max = l;
-                    }
-                }
-
                 if (thread.AbnList != null)
                 {
                     byte[] abnLines = thread.AbnList.ToArray();
@@ -480,14 +470,9 @@ namespace BelmeTia.Helpers
                     return null;
                 }
 
-                if (!xenoSqlFile.Exists)
-                {
-                    return null;
-                }
-
                 ret = xenoSqlFile;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Console.WriteLine("error in openBoardDir");
             }
@@ -554,7 +539,7 @@ namespace BelmeTia.Helpers
                     ret.Create();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Console.WriteLine("error in openBoardDir");
             }
@@ -656,7 +641,7 @@ namespace BelmeTia.Helpers
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //ignore
             }

@@ -122,7 +122,7 @@ namespace BelmeTia.Helpers
                     serializer.WriteObject(stream, data);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -146,7 +146,7 @@ namespace BelmeTia.Helpers
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
