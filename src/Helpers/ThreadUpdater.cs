@@ -321,7 +321,7 @@ namespace BelmeTia.Helpers {
                             }
                             // Both letter cases and both closing pairs are removed, since tags may
                             // appear in either form.
-                            name2 = name2.Replace("</B></a>", "").Replace("</b></font>", "").Replace("</b></a>", "").Replace("</B></font>", ""); // because my be subset
+                            name2 = name2.Replace("</B></a>", "").Replace("</b></font>", "").Replace("</b></a>", "").Replace("</B></font>", ""); // because may be subset
                             name2 = name2.Trim();
                             var mail = ""; // <a href="mailto:">▼・ω・▼</a>
                             var si = name.IndexOf("mailto:");

@@ -37,7 +37,7 @@ namespace BelmeTia.ViewModels
         // タブされているスレッドのリスト
         public ObservableCollection<Thread> TabThreads { get; private set; }
 
-        // お気に入りｎ欄に登録されているスレッドのリスト
+        // お気に入り欄に登録されているスレッドのリスト
         public ObservableCollection<Thread> FavThreads { get; private set; }
 
         /// <summary>
